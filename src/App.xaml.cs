@@ -141,7 +141,7 @@ namespace CalmeFen
             InOfflineMode = false;
 
             // Create the default Web Client
-            BackendWebClient = new BackendWebClient( "https://upstream.lorvivan.com/" );
+            BackendWebClient = new BackendWebClient( CalmeFen.Properties.Settings.Default.BackendDomain );
         }
 
         Boolean ms_initialised;
@@ -204,6 +204,13 @@ namespace CalmeFen
             // Kill the backend client
             BackendWebClient.Shutdown();
             BackendWebClient = null;
+        }
+
+        protected override void OnExit( ExitEventArgs e )
+        {
+            // Saves the login cookies before the launcher exits
+            Shutdown();
+            base.OnExit( e );
         }
 
         // This allows us to have 1 exe that draws in super helpful dll's ;) ... and we need the dll's to help detect any failures in trying to retrieve

@@ -304,6 +304,7 @@ namespace CalmeFen
                         cookie.Secure.ToString(),
                         cookie.HttpOnly.ToString()));
                 }
+                Directory.CreateDirectory(Path.GetDirectoryName(CookieFilePath));
                 File.WriteAllLines(CookieFilePath, lines);
             }
             catch (Exception) { /* gracefully fail silently */ }

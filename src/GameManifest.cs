@@ -123,7 +123,7 @@ namespace CalmeFen
                 }
                 else if (existingFile == null) //this is a new file.
                 {
-                    existingFile = new GameManifestFile(xmlNode.Attributes["name"].Value, xmlNode.Attributes["checksum"].Value, GameVersion, xmlNode.Attributes["package"].Value);
+                    existingFile = new GameManifestFile(xmlNode.Attributes["name"].Value, xmlNode.Attributes["checksum"].Value, newVersion, xmlNode.Attributes["package"].Value);
                     Files.Add(existingFile);
                 }
                 else

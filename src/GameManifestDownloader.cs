@@ -96,10 +96,12 @@ namespace CalmeFen {
 		private static void CompileManifest(ManifestDownloadData mdd) {
 			List<XmlDocument> patchManifests = new List<XmlDocument>();
 			ManifestDownloadData p;
+			ManifestDownloadData requested = mdd;
 			// The walk starts at the newest patch the base was reached from, so the list runs from
 			// the patch nearest the base out to the one first requested.
 			for (p = mdd.patchManifestData; p != null; p = p.patchManifestData) {
 				patchManifests.Add(p.xmlManifest);
+				requested = p;
 			}
 
 			GameManifest manifest = null;
@@ -107,8 +109,8 @@ namespace CalmeFen {
 				manifest = new GameManifest(mdd.gameVersion.Game.ID, mdd.xmlManifest, patchManifests);
 				// The merged result must describe the requested version, not the base this record
 				// holds, so compare against the version first asked for.
-				if (manifest.GameVersion != mdd.gameVersion.Version) {
-					throw new InvalidOperationException("Compiled manifest version " + manifest.GameVersion + " did not match expected version " + mdd.gameVersion.Version);
+				if (manifest.GameVersion != requested.gameVersion.Version) {
+					throw new InvalidOperationException("Compiled manifest version " + manifest.GameVersion + " did not match expected version " + requested.gameVersion.Version);
 				}
 			} catch (Exception ex) {
 				mdd.gotManifestHandler(null, ex, mdd.userState);

@@ -41,7 +41,7 @@ namespace CalmeFen
         {
             //Maybe in the future we'll support different settings for different versions.  Right now it's global
             if (games == null)
-                games = App.Instance.GamesList.Games;
+                games = AppGames();
 
             foreach (Game game in games)
             {
@@ -66,7 +66,7 @@ namespace CalmeFen
         {
             //Maybe in the future we'll support different settings for different versions.  Right now it's global
             if (games == null)
-                games = App.Instance.GamesList.Games;
+                games = AppGames();
 
             foreach (Game game in games)
                 foreach (GameVersion version in game.InstalledVersions)
@@ -75,35 +75,44 @@ namespace CalmeFen
 
 
         /// <summary>
+        /// Apart from the methods above, so that they load App, and with it WPF, only when called
+        /// without games.
+        /// </summary>
+        private static ObservableCollection<Game> AppGames()
+        {
+            return App.Instance.GamesList.Games;
+        }
+
+        /// <summary>
         /// Value names here must match those in SaveSettings exactly. Subkeys are relative to
         /// basePath, e.g. basePath + "\\Sound".
         /// </summary>
         private void LoadSettings(string basePath)
         {
             // GENERAL SETTINGS
-            BackgroundDownloadingEnabled = Utilities.ReadRegDWordAsBool(basePath, "BackgroundDownloadingEnabled").Value;
+            BackgroundDownloadingEnabled = Utilities.ReadRegDWordAsBool(basePath, "BackgroundDownloadingEnabled", false).Value;
             // The property and the registry name differ: EnableChatLog is stored as ClientChatLog.
-            EnableChatLog = Utilities.ReadRegDWordAsBool(basePath, "ClientChatLog").Value;
-            HighQualityShadows = Utilities.ReadRegDWordAsBool(basePath, "HighQualityShadows").Value;
-            HintsEnabled = Utilities.ReadRegDWordAsBool(basePath, "HintsEnabled").Value;
+            EnableChatLog = Utilities.ReadRegDWordAsBool(basePath, "ClientChatLog", false).Value;
+            HighQualityShadows = Utilities.ReadRegDWordAsBool(basePath, "HighQualityShadows", false).Value;
+            HintsEnabled = Utilities.ReadRegDWordAsBool(basePath, "HintsEnabled", false).Value;
             SceneShaderDetail = Utilities.ReadRegDWord(basePath, "SceneShaderDetail", 1).Value;
             ShaderDetail = Utilities.ReadRegDWord(basePath, "ShaderDetail", 1).Value;
 
             // NETWORKING SETTINGS
-            ShowFPS = Utilities.ReadRegDWordAsBool(basePath + "\\Networking\\Debug", "ShowFps").Value;
+            ShowFPS = Utilities.ReadRegDWordAsBool(basePath + "\\Networking\\Debug", "ShowFps", false).Value;
 
             // OPTIONS SETTINGS
-            CameraLockedToTurret = Utilities.ReadRegDWordAsBool(basePath + "\\Options", "CameraLockedToTurret").Value;
+            CameraLockedToTurret = Utilities.ReadRegDWordAsBool(basePath + "\\Options", "CameraLockedToTurret", false).Value;
             DefaultToFirstPerson = Utilities.ReadRegDWordAsBool(basePath + "\\Options", "DefaultToFirstPerson", false).Value;
           
             // AUDIO SETTINGS
-            AudioCinematicEnabled = Utilities.ReadRegDWordAsBool(basePath + "\\Sound", "cinematic enabled").Value;
+            AudioCinematicEnabled = Utilities.ReadRegDWordAsBool(basePath + "\\Sound", "cinematic enabled", false).Value;
             AudioCinematicVolume = Utilities.ReadRegDWord(basePath + "\\Sound", "cinematic volume", 75).Value;
-            AudioDialogueEnabled = Utilities.ReadRegDWordAsBool(basePath + "\\Sound", "dialog enabled").Value;
+            AudioDialogueEnabled = Utilities.ReadRegDWordAsBool(basePath + "\\Sound", "dialog enabled", false).Value;
             AudioDialogueVolume = Utilities.ReadRegDWord(basePath + "\\Sound", "dialog volume", 75).Value;
-            AudioMusicEnabled = Utilities.ReadRegDWordAsBool(basePath + "\\Sound", "music enabled").Value;
+            AudioMusicEnabled = Utilities.ReadRegDWordAsBool(basePath + "\\Sound", "music enabled", false).Value;
             AudioMusicVolume = Utilities.ReadRegDWord(basePath + "\\Sound", "music volume", 75).Value;
-            AudioEnabled = Utilities.ReadRegDWordAsBool(basePath + "\\Sound", "sound enabled").Value;
+            AudioEnabled = Utilities.ReadRegDWordAsBool(basePath + "\\Sound", "sound enabled", false).Value;
             AudioVolume = Utilities.ReadRegDWord(basePath + "\\Sound", "sound volume", 75).Value;
 
             // VIDEO OPTIONS

@@ -12,5 +12,13 @@ namespace CalmeFen.Properties {
                 return defaultInstance;
             }
         }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("https://upstream.lorvivan.com/")]
+        public string BackendDomain {
+            get {
+                return ((string)(this["BackendDomain"]));
+            }
+        }
     }
 }

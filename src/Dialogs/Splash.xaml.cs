@@ -6,7 +6,6 @@ using System.Windows.Media.Animation;
 using System.IO;
 using System.IO.Compression;
 using System.Xml;
-using CalmeFen.Modding;
 using System.Collections.ObjectModel;
 
 namespace CalmeFen
@@ -253,7 +252,7 @@ namespace CalmeFen
         private void ImportAPB()
         {
             // if we have the APB gold installer version, and it registry hasn't been imported AND it isnt installed elsewhere
-            Modding.Game apb = App.Instance.GamesList.FindGame("apb");
+            Game apb = App.Instance.GamesList.FindGame("apb");
             GameVersion apb212 = apb != null ? apb.GetVersion(new Version(2, 1, 2, 0)) : null;
             Version RegistryVersion = Utilities.ReadRegStringAsVersion("HKEY_LOCAL_MACHINE\\SOFTWARE\\Torrelix Productions\\Red Alert - A Path Beyond -- Gamma", "Version", null);
 
