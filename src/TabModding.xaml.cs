@@ -21,9 +21,6 @@ namespace CalmeFen
 		{
 			InitializeComponent();
 
-			// The XAML binds ItemsSource to ModdingTools on this control.
-			this.DataContext = this;
-
 			// In the designer the list stays null and no tools are shown.
 			if (System.ComponentModel.DesignerProperties.GetIsInDesignMode(this))
 				return;
@@ -36,6 +33,10 @@ namespace CalmeFen
 			ModdingTools.Add(new ModdingTool("W3D Viewer", "../resources/icons/w3dviewer.ico"));
 			ModdingTools.Add(new ModdingTool("RenegadeEx", "../resources/icons/renegadeex.ico"));
 			ModdingTools.Add(new ModdingTool("W3D Dump", "../resources/icons/w3ddump.ico"));
+
+			// The XAML binds ItemsSource to ModdingTools on this control, which raises no change
+			// notification, so the list is filled before the binding reads it.
+			this.DataContext = this;
 		}
 
 		public class ModdingTool
