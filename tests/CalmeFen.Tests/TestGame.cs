@@ -52,7 +52,7 @@ namespace CalmeFen.Tests
                         continue;
                     foreach (string name in torreLix.GetSubKeyNames())
                         if (name.StartsWith(Id))
-                            torreLix.DeleteSubKeyTree(name);
+                            torreLix.DeleteSubKeyTree(name, false);
                 }
             }
             Directory.Delete(Folder, true);
