@@ -8,23 +8,11 @@ using Xunit;
 
 namespace CalmeFen.Tests
 {
-    public class UtilitiesTests : IDisposable
+    public class UtilitiesTests : TestGame
     {
-        private readonly string m_folder = Path.Combine(Path.GetTempPath(), "calmefen-" + Guid.NewGuid().ToString("N"));
-
-        public UtilitiesTests()
-        {
-            Directory.CreateDirectory(m_folder);
-        }
-
-        public void Dispose()
-        {
-            Directory.Delete(m_folder, true);
-        }
-
         private string Zip(params string[] entryNames)
         {
-            string zipfile = Path.Combine(m_folder, Guid.NewGuid().ToString("N") + ".zip");
+            string zipfile = Path.Combine(Folder, Guid.NewGuid().ToString("N") + ".zip");
             using (ZipOutputStream zip = new ZipOutputStream(File.Create(zipfile)))
             {
                 foreach (string name in entryNames)
@@ -47,7 +35,7 @@ namespace CalmeFen.Tests
         [Fact]
         public async Task ExtractZipWritesOnlyTheListedEntries()
         {
-            string output = Path.Combine(m_folder, "out");
+            string output = Path.Combine(Folder, "out");
 
             Tuple<bool, string> result = await Extract(Zip("game.exe", "data/always.dat", "readme.txt"), output, new List<string> { "data/always.dat", "game.exe" });
 
@@ -60,30 +48,28 @@ namespace CalmeFen.Tests
         [Fact]
         public async Task ExtractZipFailsOnAMissingListedFileOrAnEntryOutsideTheFolder()
         {
-            string output = Path.Combine(m_folder, "out");
+            string output = Path.Combine(Folder, "out");
 
             Tuple<bool, string> missing = await Extract(Zip("game.exe"), output, new List<string> { "game.exe", "data/always.dat" });
             Tuple<bool, string> escaping = await Extract(Zip("game.exe", "../escaped.txt"), output, null);
 
             Assert.False(missing.Item1);
             Assert.False(escaping.Item1);
-            Assert.False(File.Exists(Path.Combine(m_folder, "escaped.txt")));
+            Assert.False(File.Exists(Path.Combine(Folder, "escaped.txt")));
         }
 
         [Fact]
         public void WritePathsIniNamesTheVersionsClientAndServer()
         {
-            Directory.CreateDirectory(Path.Combine(m_folder, "data"));
-            System.Xml.XmlDocument xml = new System.Xml.XmlDocument();
-            xml.LoadXml("<BELDEVIA_Games><Game id=\"apb\" name=\"APB\"><Version version=\"2.1.2.0\"/></Game></BELDEVIA_Games>");
-            GameVersion version = new GameList(xml).FindGameVersion("apb", new Version(2, 1, 2, 0));
+            Directory.CreateDirectory(Path.Combine(Folder, "data"));
+            GameVersion version = ReadGames("<Version version=\"2.1.2.0\"/>").FindGameVersion(Id, new Version(2, 1, 2, 0));
 
-            Assert.True(GameVersionInstaller.WritePathsIni(m_folder, version));
+            Assert.True(GameVersionInstaller.WritePathsIni(Folder, version));
 
-            string[] lines = File.ReadAllLines(Path.Combine(m_folder, @"data\paths.ini"));
+            string[] lines = File.ReadAllLines(Path.Combine(Folder, @"data\paths.ini"));
             Assert.Equal("[paths]", lines[0]);
-            Assert.Contains("RegClient=apb_2.1.2.0", lines);
-            Assert.Contains("RegFDS=apb_2.1.2.0_FDS", lines);
+            Assert.Contains("RegClient=" + Id + "_2.1.2.0", lines);
+            Assert.Contains("RegFDS=" + Id + "_2.1.2.0_FDS", lines);
         }
     }
 }
