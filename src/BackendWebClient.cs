@@ -346,7 +346,17 @@ namespace CalmeFen
             password = null; // erase password from memory as much as we can
             // create HTTP webrequest to validate login via ips create account broker
             MemoryStream ms = null;
-            RequestState state = new RequestState(CreateWebRequest(Domain + "authenticate.php", Encoding.UTF8.GetBytes(request.ToString()), "application/x-www-form-urlencoded", "UTF-8"));
+            RequestState state;
+            try
+            {
+                state = new RequestState(CreateWebRequest(Domain + "authenticate.php", Encoding.UTF8.GetBytes(request.ToString()), "application/x-www-form-urlencoded", "UTF-8"));
+            }
+            catch (Exception)
+            {
+                // the request body is sent here, so an unreachable server fails before any callback
+                LoginComplete(false);
+                return;
+            }
             state.gotResponseHandler = delegate(string url, Exception error, object userState)
             {
                 if (error != null)
@@ -411,7 +421,17 @@ namespace CalmeFen
             IPSConnect.ValidateLoginRequest request = new IPSConnect.ValidateLoginRequest();
             // create HTTP webrequest to validate login via ips create account broker
             MemoryStream ms = null;
-            RequestState state = new RequestState(CreateWebRequest(Domain + "authenticate.php", Encoding.UTF8.GetBytes(request.ToString()), "application/x-www-form-urlencoded", "UTF-8"));
+            RequestState state;
+            try
+            {
+                state = new RequestState(CreateWebRequest(Domain + "authenticate.php", Encoding.UTF8.GetBytes(request.ToString()), "application/x-www-form-urlencoded", "UTF-8"));
+            }
+            catch (Exception)
+            {
+                // the request body is sent here, so an unreachable server fails before any callback
+                LoginComplete(false);
+                return;
+            }
             state.gotResponseHandler = delegate(string url, Exception error, object userState)
             {
                 if (error != null)
@@ -710,6 +730,8 @@ namespace CalmeFen
                 {
                     if (fileData.completeHandler != null)
                         fileData.completeHandler(url, e, fileData.userState);
+                    // the request still completes without a stream, which must not be reported as a success
+                    fileData.completeHandler = null;
                 }
             }
             return null;
@@ -857,12 +879,26 @@ namespace CalmeFen
                         state.response = response;
                         if (state.outputStream != null)
                             response.GetResponseStream().BeginRead(state.buffer, 0, state.buffer.Length, new AsyncCallback(WebRequestReadCallback), state);
-                        else state.m_asyncOp.Post(delegate(object arg)
-                        { state.readCompleteHandler(state.Request.RequestUri.ToString(), null, state.userState); }, null);
+                        else
+                        {
+                            response.Close();
+                            state.m_asyncOp.Post(delegate(object arg)
+                            { state.readCompleteHandler(state.Request.RequestUri.ToString(), null, state.userState); }, null);
+                        }
+                    }
+                    else
+                    {
+                        response.Close();
+                        // without a got-response handler nothing else reports the error
+                        if (state.gotResponseHandler == null) state.m_asyncOp.Post(delegate(object arg)
+                        { state.readCompleteHandler(state.Request.RequestUri.ToString(), error, state.userState); }, null);
                     }
                 }
                 catch (Exception ex)
                 {
+                    WebException webException = ex as WebException;
+                    if (webException != null && webException.Response != null)
+                        webException.Response.Close();
                     if (state.readCompleteHandler != null) state.m_asyncOp.Post(delegate(object arg)
                     { state.readCompleteHandler(state.Request.RequestUri.ToString(), ex, state.userState); }, null);
                 }
@@ -884,6 +920,7 @@ namespace CalmeFen
 
                     if (bytesRead == 0)
                     {
+                        state.response.Close();
                         if (state.readCompleteHandler != null)
                             state.m_asyncOp.Post(delegate(object arg) { state.readCompleteHandler(state.Request.RequestUri.ToString(), null, state.userState); }, null);
                     }
@@ -897,6 +934,7 @@ namespace CalmeFen
                 }
                 catch (Exception ex) 
                 {
+                    state.response.Close();
                     if (state.readCompleteHandler != null)
                         state.m_asyncOp.Post(delegate(object arg) { state.readCompleteHandler(state.Request.RequestUri.ToString(), ex, state.userState); }, null);
                 }
