@@ -303,7 +303,7 @@ namespace CalmeFen
             if ( InstallationType == InstallType.PATCH )
             {
                 // Yup, now get the manifest for the patch
-                GameManifestDownloader.GetManifest( GameVersion, StagingDirectory, new GameManifestDownloader.GotManifest( PatchFromManifestDownloaded ), null );
+                GameManifestDownloader.GetManifest( PatchFromGameVersion, StagingDirectory, new GameManifestDownloader.GotManifest( PatchFromManifestDownloaded ), null );
             }
             else if ( InstallationType == InstallType.REPAIR )
             {
@@ -321,8 +321,8 @@ namespace CalmeFen
         {
             if ( error != null )
             {
-                // After the fallback to INSTALL, InstallationCompleted skips the patch-from
-                // handover, but InstallDirectory still points at the patch-from directory.
+                // The install still replaces the patch-from directory, so InstallationCompleted hands
+                // the patch-from version over either way.
                 Utilities.LogError( new Exception( "Failed to download the manifest for the patch-from version, falling back to a full installation.", error ) );
 
                 // We don't really have enough information to repair the installation, break off into a fresh installation
@@ -368,6 +368,12 @@ namespace CalmeFen
              // Just check a bunch of installed files
              Manifest.ValidateFiles( InstallDirectory, delegate( List<GameManifest.GameManifestFile> invalidFiles, Exception error, object userState ) 
              {
+                 if ( error != null )
+                 {
+                     InstallationFailed( "Failed to validate the installed files" );
+                     return;
+                 }
+
                  // These are the files that failed validation
                  if ( invalidFiles == null || invalidFiles.Count == 0 )
                  {
@@ -585,7 +591,7 @@ namespace CalmeFen
             Manifest.ValidateFiles( InstallDirectory, delegate( List<GameManifest.GameManifestFile> invalidFiles, Exception error, object userState )
             {
                 // Did all the files validate OK?
-                if ( invalidFiles == null || invalidFiles.Count == 0 )
+                if ( error == null && ( invalidFiles == null || invalidFiles.Count == 0 ) )
                 {
                    // Write all the registry entries and let any external callers know we've finished
                     FinaliseInstallation();
@@ -621,8 +627,8 @@ namespace CalmeFen
         /// </summary>
         protected void InstallationCompleted()
         {
-            // Update the patchfrom gameversion
-            if ( InstallationType == InstallType.PATCH )
+            // Update the patchfrom gameversion, also after a patch fell back to a full installation
+            if ( PatchFromGameVersion != null && PatchFromGameVersion.CurrentState == GameVersion.State.STATE_UPDATINGFROM )
             {
                 // The latest-installed flag and the game's test or release slot move to the new
                 // version only if the old one held them.
