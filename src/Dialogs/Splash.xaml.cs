@@ -189,6 +189,9 @@ namespace CalmeFen
             {
                 LoadingActions.Add("launcher.xml file was corrupted...");
                 App.Instance.InOfflineMode = true;
+
+                // initialise app with offline flag
+                InitialiseApp();
             }
         }
 
@@ -367,6 +370,10 @@ namespace CalmeFen
                 else
                 {
                     LoadingActions.Add("Failed to download update package.");
+                    IsDownloadingPatch = false;
+
+                    // carry on as if the update was declined
+                    InitialiseApp();
                 }
             }), new BackendWebClient.DownloadProgress((url, bytes, totalBytes, averageSpeed, userState) =>
             {
@@ -414,7 +421,17 @@ namespace CalmeFen
                 }
 
                 File.Move(App.FileName, fileName);
-                File.Copy(stagingDir + "/BELDEVIA Launcher.exe", App.FileName, true);
+                try
+                {
+                    File.Copy(stagingDir + "/BELDEVIA Launcher.exe", App.FileName, true);
+                }
+                catch (System.Exception)
+                {
+                    // put the running copy back so the launcher can still start
+                    File.Delete(App.FileName);
+                    File.Move(fileName, App.FileName);
+                    throw;
+                }
             }
             catch (System.Exception e)
             {
