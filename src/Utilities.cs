@@ -247,10 +247,14 @@ namespace CalmeFen
 					RegistryKey sKey = source.OpenSubKey(subkey);
 					RegistryKey dKey = destination.CreateSubKey(subkey);
 
-					CopyRegistryKey(sKey, dKey);
+					Boolean bCopied = CopyRegistryKey(sKey, dKey);
 
 					dKey.Close();
 					sKey.Close();
+
+					// an incomplete copy must not let a move delete the source
+					if (!bCopied)
+						return false;
 				}
 
 				return true;
@@ -652,7 +656,7 @@ namespace CalmeFen
 
 			foreach (String it in files)
 			{
-				returnList.Add(it.Replace(rootdirectory, ""));
+				returnList.Add(it.Substring(rootdirectory.Length));
 			}
 
 			String[] dirs = Directory.GetDirectories(directory);
