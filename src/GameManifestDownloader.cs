@@ -117,8 +117,8 @@ namespace CalmeFen {
 				return;
 			}
 
-			// The handler is called here, outside the try, so an exception thrown by the handler
-			// is not reported to it a second time.
+			// The handler is called outside this try, but DownloadManifestData's catch still
+			// reports an exception thrown by the handler back to it.
 			mdd.gotManifestHandler(manifest, null, mdd.userState);
 		}
 	}
