@@ -144,7 +144,7 @@ namespace CalmeFen
             BackendWebClient = new BackendWebClient( CalmeFen.Properties.Settings.Default.BackendDomain );
         }
 
-        Boolean ms_initialised;
+        Boolean m_bInitialised;
         public delegate void InitialiseComplete();
         /// <summary>
         /// Only the first call proceeds; later calls log and return without invoking callback.
@@ -156,12 +156,12 @@ namespace CalmeFen
             // The lock guards the flag, so concurrent first calls cannot both pass.
             lock (this)
             {
-                if (ms_initialised)
+                if (m_bInitialised)
                 {
                     Utilities.LogError(new Exception("App.Initialise() called multiple times..."));
                     return;
                 }
-                ms_initialised = true;
+                m_bInitialised = true;
             }
 
             // Fetch the current dispatcher
@@ -222,23 +222,23 @@ namespace CalmeFen
             AppDomain.CurrentDomain.AssemblyResolve += delegate( object sender, ResolveEventArgs args )
             {
                 // Fetch any required assemblies
-                String requestedAssempblyName = new AssemblyName(args.Name).Name + ".dll";
+                String requestedAssemblyName = new AssemblyName(args.Name).Name + ".dll";
 
                 // Look up the manifest name
-                String[] mName = Assembly.GetExecutingAssembly().GetManifestResourceNames();
-                foreach (String str in mName)
+                String[] resourceNames = Assembly.GetExecutingAssembly().GetManifestResourceNames();
+                foreach (String str in resourceNames)
                 {
                     // A suffix match where the first hit wins. "Foo.dll" matches a resource named
                     // "CalmeFen.Foo.dll" and would also match "BarFoo.dll".
-                    if (str.EndsWith(requestedAssempblyName))
+                    if (str.EndsWith(requestedAssemblyName))
                     {
-                        requestedAssempblyName = str;
+                        requestedAssemblyName = str;
                         break;
                     }
                 }
 
                 // Try and find the requested assembly as an embedded resource in our .exe file
-                using ( Stream resourceStream = Assembly.GetExecutingAssembly().GetManifestResourceStream( requestedAssempblyName ) )
+                using ( Stream resourceStream = Assembly.GetExecutingAssembly().GetManifestResourceStream( requestedAssemblyName ) )
                 {
                     if ( resourceStream != null )
                     {
