@@ -606,14 +606,14 @@ namespace CalmeFen
         protected void FinaliseInstallation() 
         {
             // Write out the registry entries for the installed version
-            String registeryPathDir = System.IO.Path.GetFullPath( InstallDirectory );
+            String registryPathDir = System.IO.Path.GetFullPath( InstallDirectory );
             // GetFullPath resolves a relative InstallDirectory against the working directory.
             // Trimming turns "C:\Games\X\" into "C:\Games\X", so InstallPath does not get a
             // doubled separator.
-            registeryPathDir = registeryPathDir.TrimEnd(new char[] { '\\', '/' }); // Remove any trailing slashes
+            registryPathDir = registryPathDir.TrimEnd(new char[] { '\\', '/' }); // Remove any trailing slashes
             Utilities.WriteRegString( GameVersion.ClientRegistryKey, "InstalledVersion", GameVersion.Version.ToString() );
-            Utilities.WriteRegString(GameVersion.ClientRegistryKey, "InstallDir", registeryPathDir );
-            Utilities.WriteRegString(GameVersion.ClientRegistryKey, "InstallPath", registeryPathDir + "\\game.exe");
+            Utilities.WriteRegString(GameVersion.ClientRegistryKey, "InstallDir", registryPathDir );
+            Utilities.WriteRegString(GameVersion.ClientRegistryKey, "InstallPath", registryPathDir + "\\game.exe");
 
             // Write out the registry paths.ini file
             WritePathsIni( InstallDirectory, GameVersion );
