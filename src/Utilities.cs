@@ -389,21 +389,21 @@ namespace CalmeFen
 
 			ThreadPool.QueueUserWorkItem(delegate(Object o)
 			{
-				ZipFile kFile = null;
-				String kError = null;
+				ZipFile archive = null;
+				String error = null;
 
 				try
 				{
 					Int32 fileindex = 0;
-					kFile = new ZipFile(File.OpenRead(zipfile));
+					archive = new ZipFile(File.OpenRead(zipfile));
 					// Makes Close also dispose the FileStream opened above.
-					kFile.IsStreamOwner = true;
+					archive.IsStreamOwner = true;
 
                     // Checks the whole archive before any file is written, so a corrupt archive
                     // leaves no partial output.
-                    if (!kFile.TestArchive(true))
+                    if (!archive.TestArchive(true))
                     {
-                        kFile.Close();
+                        archive.Close();
 
                         throw new Exception("Zip archive appears to be corrupted");
                     }
@@ -413,7 +413,7 @@ namespace CalmeFen
 					Int64 nTotalBytes = 0;
 					Int64 nExtractedBytes = 0;
 
-					foreach (ZipEntry entry in kFile)
+					foreach (ZipEntry entry in archive)
 					{
 						if (!entry.IsFile)
 							continue;
@@ -451,18 +451,18 @@ namespace CalmeFen
 								nlast = 0;
 							}
 
-							nExtractedBytes += ((Int64)args.Processed - nlast);
+							nExtractedBytes += args.Processed - nlast;
 							nlast = args.Processed;
 
-							asyncOp.Post(delegate(Object s) { progressCallback(zipfile, fileindex, (String)args.Name,
-								(Int64)args.Processed, (Int64)args.Target, nFiles, nExtractedBytes, nTotalBytes, userState); }, null);
+							asyncOp.Post(delegate(Object s) { progressCallback(zipfile, fileindex, args.Name,
+								args.Processed, args.Target, nFiles, nExtractedBytes, nTotalBytes, userState); }, null);
 						};
 					}
 
 					// uncompress each file
 					Directory.CreateDirectory(outputDirectory);
 
-					foreach (ZipEntry entry in kFile)
+					foreach (ZipEntry entry in archive)
 					{
 						if (!entry.IsFile)
 							continue;
@@ -482,9 +482,9 @@ namespace CalmeFen
 						{
 							// uncompress this file
 							if (argHandler != null)
-								StreamUtils.Copy(kFile.GetInputStream(entry), file, new Byte[4048], argHandler, TimeSpan.FromSeconds(1), null, entry.Name);
+								StreamUtils.Copy(archive.GetInputStream(entry), file, new Byte[4048], argHandler, TimeSpan.FromSeconds(1), null, entry.Name);
 							else
-								StreamUtils.Copy(kFile.GetInputStream(entry), file, new Byte[4048]);
+								StreamUtils.Copy(archive.GetInputStream(entry), file, new Byte[4048]);
 						}
 
 						++fileindex;
@@ -493,17 +493,17 @@ namespace CalmeFen
 				catch (Exception e)
 				{
 					// Only the message reaches the completion callback.
-					kError = e.Message;
+					error = e.Message;
 				}
 				finally
 				{
-					if (kFile != null)
-						kFile.Close();
+					if (archive != null)
+						archive.Close();
 				}
 
 				// Always posted once. Success is reported exactly when no error message was
 				// captured.
-				asyncOp.PostOperationCompleted(delegate (Object b) { completedCallback(zipfile, outputDirectory, kError == null, kError, userState); }, null);
+				asyncOp.PostOperationCompleted(delegate (Object b) { completedCallback(zipfile, outputDirectory, error == null, error, userState); }, null);
 			});
 		}
 
@@ -533,16 +533,16 @@ namespace CalmeFen
 
 			ThreadPool.QueueUserWorkItem(delegate(Object o)
 			{
-				ZipOutputStream kFile = null;
-				String kError = null;
+				ZipOutputStream archive = null;
+				String error = null;
 				Int32 nFileIndex = 0;
 
 				try
 				{
-					kFile = new ZipOutputStream(File.Open(zipfile, FileMode.CreateNew));
+					archive = new ZipOutputStream(File.Open(zipfile, FileMode.CreateNew));
 
-					kFile.IsStreamOwner = true;
-					kFile.SetLevel(9);		// the highest compression
+					archive.IsStreamOwner = true;
+					archive.SetLevel(9);		// the highest compression
 
 					ProgressHandler argHandler = null;
 
@@ -552,7 +552,7 @@ namespace CalmeFen
 						{
 							asyncOp.Post(delegate(Object s)
 							{
-								progressCallback(zipfile, nFileIndex, files.Count, (String)args.Name, (Int64)args.Processed, (Int64)args.Target, userState);
+								progressCallback(zipfile, nFileIndex, files.Count, args.Name, args.Processed, args.Target, userState);
 							}, null);
 						};
 					}
@@ -563,7 +563,7 @@ namespace CalmeFen
 					{
 						String src = sourceDirectory + file;
 
-						FileInfo fileInfo = new FileInfo(sourceDirectory + file);
+						FileInfo fileInfo = new FileInfo(src);
 
 						// CleanName turns the relative path into a zip entry name, dropping the
 						// leading separator and using forward slashes.
@@ -573,14 +573,14 @@ namespace CalmeFen
 						// written.
 						entry.Size = fileInfo.Length;
 
-						kFile.PutNextEntry(entry);
+						archive.PutNextEntry(entry);
 
 						using (FileStream stream = File.OpenRead(src))
 						{
 							if (argHandler != null)
-								StreamUtils.Copy(stream, kFile, buf, argHandler, TimeSpan.FromSeconds(1), null, file);
+								StreamUtils.Copy(stream, archive, buf, argHandler, TimeSpan.FromSeconds(1), null, file);
 							else
-								StreamUtils.Copy(stream, kFile, buf);
+								StreamUtils.Copy(stream, archive, buf);
 						}
 
 						++nFileIndex;
@@ -588,19 +588,19 @@ namespace CalmeFen
 
 					// PutNextEntry closes the previous entry itself, so only the last one needs
 					// closing here.
-					kFile.CloseEntry();
+					archive.CloseEntry();
 				}
 				catch (Exception e)
 				{
-					kError = e.Message;
+					error = e.Message;
 				}
 				finally
 				{
-					if (kFile != null)
-						kFile.Close();
+					if (archive != null)
+						archive.Close();
 				}
 
-				asyncOp.PostOperationCompleted(delegate(Object b) { completedCallback(zipfile, kError == null, kError, userState); }, null);
+				asyncOp.PostOperationCompleted(delegate(Object b) { completedCallback(zipfile, error == null, error, userState); }, null);
 			});
 		}
 
