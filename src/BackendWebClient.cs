@@ -605,7 +605,7 @@ namespace CalmeFen
             string postData = "";
             foreach (KeyValuePair<string, string> param in postParams)
                 postData += string.Concat(param.Key, "=", param.Value, "&");
-            byte[] jsonData = Encoding.UTF8.GetBytes(postData.Substring(0, postData.Length - 1));
+            byte[] postBytes = Encoding.UTF8.GetBytes(postData.Substring(0, postData.Length - 1));
 
             PackageDownloadData dlData = new PackageDownloadData();
             dlData.filename = localFile;
@@ -614,7 +614,7 @@ namespace CalmeFen
             dlData.progressHandler = progressHandler;
             dlData.brokerResponseStream = new MemoryStream(512);
 
-            RequestState state = new RequestState(CreateWebRequest(Domain + "packageBroker.php", jsonData, "application/x-www-form-urlencoded", "UTF-8"));
+            RequestState state = new RequestState(CreateWebRequest(Domain + "packageBroker.php", postBytes, "application/x-www-form-urlencoded", "UTF-8"));
             state.readCompleteHandler = DownloadPackageCompleteCallback;
             state.outputStream = dlData.brokerResponseStream;
             state.userState = dlData;
