@@ -15,7 +15,7 @@ namespace CalmeFen
     {
         public object Convert(object[] values, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
-            if (values.Count() == 2 && values[0] is Game && values[1] is Game && ((Game)values[0]) == (Game)values[1])
+            if (values.Count() == 2 && values[0] is Game && values[0] == values[1])
                 return Visibility.Visible;
 
             return Visibility.Collapsed;
