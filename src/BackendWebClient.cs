@@ -346,17 +346,9 @@ namespace CalmeFen
             password = null; // erase password from memory as much as we can
             // create HTTP webrequest to validate login via ips create account broker
             MemoryStream ms = null;
-            RequestState state;
-            try
-            {
-                state = new RequestState(CreateWebRequest(Domain + "authenticate.php", Encoding.UTF8.GetBytes(request.ToString()), "application/x-www-form-urlencoded", "UTF-8"));
-            }
-            catch (Exception)
-            {
-                // the request body is sent here, so an unreachable server fails before any callback
-                LoginComplete(false);
+            RequestState state = CreateLoginRequestState(request.ToString());
+            if (state == null)
                 return;
-            }
             state.gotResponseHandler = delegate(string url, Exception error, object userState)
             {
                 if (error != null)
@@ -421,17 +413,9 @@ namespace CalmeFen
             IPSConnect.ValidateLoginRequest request = new IPSConnect.ValidateLoginRequest();
             // create HTTP webrequest to validate login via ips create account broker
             MemoryStream ms = null;
-            RequestState state;
-            try
-            {
-                state = new RequestState(CreateWebRequest(Domain + "authenticate.php", Encoding.UTF8.GetBytes(request.ToString()), "application/x-www-form-urlencoded", "UTF-8"));
-            }
-            catch (Exception)
-            {
-                // the request body is sent here, so an unreachable server fails before any callback
-                LoginComplete(false);
+            RequestState state = CreateLoginRequestState(request.ToString());
+            if (state == null)
                 return;
-            }
             state.gotResponseHandler = delegate(string url, Exception error, object userState)
             {
                 if (error != null)
@@ -484,6 +468,24 @@ namespace CalmeFen
                 }
             };
             BeginWebRequest(state);
+        }
+        /// <summary>
+        /// Creates the request state for a login body sent to authenticate.php. The body is sent here,
+        /// so an unreachable server fails before any callback: the login is then finished as failed
+        /// and null is returned.
+        /// </summary>
+        /// <param name="body">The form body of the login request</param>
+        private RequestState CreateLoginRequestState(string body)
+        {
+            try
+            {
+                return new RequestState(CreateWebRequest(Domain + "authenticate.php", Encoding.UTF8.GetBytes(body), "application/x-www-form-urlencoded", "UTF-8"));
+            }
+            catch (Exception)
+            {
+                LoginComplete(false);
+                return null;
+            }
         }
         /// <summary>
         /// Called to finish off a login routine
